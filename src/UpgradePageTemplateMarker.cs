@@ -1,0 +1,12 @@
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+namespace REPOModSkillTree;
+
+/// <summary>
+/// An empty component used only as a marker on an object.
+/// </summary>
+internal sealed class UpgradePageTemplateMarker : MonoBehaviour
+{
+}
