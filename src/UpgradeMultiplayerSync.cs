@@ -9,6 +9,18 @@ using UnityEngine;
 
 namespace REPOModSkillTree;
 
+/// <summary>
+/// Whether the run started from a new game or a loaded save. The load page selects ExistingSave and
+/// the room property is read back as Continue: the two names are one value.
+/// </summary>
+internal enum UpgradeSaveOrigin
+{
+    Unknown,
+    NewGame,
+    ExistingSave,
+    Continue = ExistingSave
+}
+
 internal static class UpgradeMultiplayerSync
 {
     /// <summary>

@@ -1,6 +1,25 @@
 using System.Collections.Generic;
 
 namespace REPOModSkillTree {
+    internal enum NodeAvailability {
+        Available,
+        Owned,
+        Locked,
+        InsufficientCredits,
+        MaximumReached,
+        SinglePlayerOnly
+    }
+
+    internal enum NodePurchaseResult {
+        Purchased,
+        AlreadyOwned,
+        Locked,
+        InsufficientCredits,
+        MaximumReached,
+        SinglePlayerOnly,
+        SaveFailed
+    }
+
     internal static class UpgradeNodeCatalog {
         /// <summary>
         /// Nodes are built from other nodes' Id fields, so each definition must appear after every

@@ -10,6 +10,22 @@ using TMPro;
 namespace REPOModSkillTree;
 
 /// <summary>
+/// The permanent stats that upgrade nodes raise.
+/// </summary>
+internal enum PermanentUpgradeStat
+{
+    Health,
+    Stamina,
+    Strength,
+    Range,
+    CrouchStaminaRecovery,
+    Speed,
+    ExtraJump,
+    MapPlayerCount,
+    CarryRate
+}
+
+/// <summary>
 /// Immutable description of one upgrade node: its cost, the floor it unlocks on, the stat it
 /// raises, its level cap and its prerequisites.
 /// </summary>
