@@ -33,24 +33,31 @@ internal static class Program
 
     private static int Main(string[] args)
     {
-        Paths.ConfigPath = args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config");
-        GameStandIn.Boot();
-        Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "REPOModSkillTree.dll")));
-        GameStandIn.OpenMainMenu();
+        Start(args.Length > 0 ? args[0] : Path.Combine("BepInEx", "config"));
 
         string line;
         while ((line = Console.ReadLine()) != null)
         {
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#", StringComparison.Ordinal)) continue;
-            Console.WriteLine("> " + line);
             if (!Run(line)) break;
         }
         return 0;
     }
 
-    private static bool Run(string line)
+    /// <summary>BepInEx's and the game's start: config path, the scene, the plug-in, then Main.</summary>
+    internal static void Start(string configPath)
     {
+        Paths.ConfigPath = configPath;
+        GameStandIn.Boot();
+        Chainloader.LoadPlugins(Assembly.LoadFrom(Path.Combine(AppContext.BaseDirectory, "REPOModSkillTree.dll")));
+        GameStandIn.OpenMainMenu();
+    }
+
+    /// <summary>Runs one command line; false after quit.</summary>
+    internal static bool Run(string line)
+    {
+        Console.WriteLine("> " + line);
         string[] words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string rest = line.Substring(words[0].Length).Trim();
         switch (words[0])
