@@ -405,7 +405,7 @@ public class StatsManager : MonoBehaviour
         };
     }
 
-    /// <summary>Refills every dictionary in place from the save (empty where the save has none).</summary>
+    /// <summary>Refills in place every dictionary the save holds; one the save lacks keeps its values.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void LoadGame(string fileName)
     {
@@ -413,9 +413,9 @@ public class StatsManager : MonoBehaviour
         saveFileCurrent = fileName;
         foreach (KeyValuePair<string, Dictionary<string, int>> pair in dictionaryOfDictionaries)
         {
+            if (!save.dictionaries.TryGetValue(pair.Key, out Dictionary<string, int> saved)) continue;
             pair.Value.Clear();
-            if (save.dictionaries.TryGetValue(pair.Key, out Dictionary<string, int> saved))
-                foreach (KeyValuePair<string, int> entry in saved) pair.Value[entry.Key] = entry.Value;
+            foreach (KeyValuePair<string, int> entry in saved) pair.Value[entry.Key] = entry.Value;
         }
         if (RunManager.instance != null) RunManager.instance.levelsCompleted = save.levelsCompleted;
     }
