@@ -8,7 +8,7 @@ using Xunit;
 
 namespace REPOModSkillTree.Tests;
 
-public sealed class GameFixture
+public sealed class GameFixture : IDisposable
 {
     private readonly StringWriter _output = new StringWriter();
 
@@ -24,6 +24,11 @@ public sealed class GameFixture
     {
         Console.SetOut(_output);
         Program.Start(ConfigPath);
+    }
+
+    public void Dispose()
+    {
+        if (Directory.Exists(ConfigPath)) Directory.Delete(ConfigPath, true);
     }
 
     /// <summary>Runs the example's command lines and returns what they printed.</summary>

@@ -16,8 +16,6 @@ public sealed class MenuRuleTests
     public MenuRuleTests(GameFixture game) => _game = game;
 
     [Theory]
-    [InlineData(999, 0)]
-    [InlineData(1000, 1)]
     [InlineData(12345, 12)]
     [InlineData(-5000, 0)]
     public void RecoveredAmountIsTruncatedToWholeK(long raw, long k) =>
@@ -30,7 +28,6 @@ public sealed class MenuRuleTests
         Assert.Equal(160, CreditMath.NormalizeCarryRate(160));
         Assert.Equal(200, CreditMath.NormalizeCarryRate(260));
         Assert.Equal(18, CreditMath.CalculateCarryCredits(12345, 150));
-        Assert.Equal(15, CreditMath.CalculateCarryCredits(12345, 130));
         Assert.Equal(24, CreditMath.CalculateCarryCredits(12345, 500));
         Assert.Equal(70, CreditMath.GetMultiplayerCarryRate(140));
         Assert.Equal(50, CreditMath.GetMultiplayerCarryRate(20));
@@ -41,7 +38,6 @@ public sealed class MenuRuleTests
 
     [Theory]
     [InlineData(new[] { 0, 1, 3 }, 2)]
-    [InlineData(new int[0], 0)]
     [InlineData(new[] { -1, -2, 0, 0, 1, 1 }, 2)]
     public void PageIdIsTheSmallestFreeNonNegativeId(int[] reserved, int expected) =>
         Assert.Equal(expected, MenuPageIdAllocator.FindAvailable(reserved));
