@@ -32,12 +32,21 @@ public sealed class GameFixture : IDisposable
     }
 
     /// <summary>Runs the example's command lines and returns what they printed.</summary>
-    internal string Run(params string[] lines)
+    internal string Run(params string[] lines) => Logged(() =>
+    {
+        foreach (string line in lines) Program.Run(line);
+    });
+
+    /// <summary>What the game prints while the action runs (the host sending an RPC, say).</summary>
+    internal string Logged(Action action)
     {
         int mark = _output.GetStringBuilder().Length;
-        foreach (string line in lines) Program.Run(line);
+        action();
         return _output.ToString().Substring(mark);
     }
+
+    /// <summary>Loads a current-schema progress file with the given JSON fields.</summary>
+    internal void Progress(string fields) => LoadProgress("{\"version\":7," + fields + "}");
 
     /// <summary>Writes a progress file and loads it as the plug-in does on start.</summary>
     internal void LoadProgress(string json)

@@ -15,18 +15,8 @@ public sealed class RunJobTests
 
     public RunJobTests(GameFixture game) => _game = game;
 
-    private void Progress(string fields) => _game.LoadProgress("{\"version\":7," + fields + "}");
-
     private long Saved(string field) =>
         JsonDocument.Parse(File.ReadAllText(_game.ProgressFile)).RootElement.GetProperty(field).GetInt64();
-
-    /// <summary>What the game prints while the action runs (the host sending an RPC, say).</summary>
-    private string Logged(Action action)
-    {
-        int mark = _game.Output.Length;
-        action();
-        return _game.Output.Substring(mark);
-    }
 
     private static void HostSendsLevel(string level, int completed, bool gameOver) =>
         GameStandIn.SendFromMaster(RunManager.instance.GetComponent<RunManagerPUN>().photonView,
@@ -36,7 +26,7 @@ public sealed class RunJobTests
     public void ClearedFloorsBankTheirHaulAtTheCarryRate()
     {
         _game.Run("leave", "menu");
-        Progress("\"totalCredits\":10,\"carryRate\":140");
+        _game.Progress("\"totalCredits\":10,\"carryRate\":140");
 
         string log = _game.Run("newgame", "extract 3000 500", "extract 1500 0", "complete");
         Assert.Contains("Banked 7K from 5000 recovered on cleared floor 1. Balance: 17K.", log);
@@ -67,7 +57,7 @@ public sealed class RunJobTests
     public void AnUnsavedRewardIsQueuedShownRetriedAndReportedAtClose()
     {
         _game.Run("leave", "menu");
-        Progress("\"totalCredits\":5");
+        _game.Progress("\"totalCredits\":5");
         _game.Run("newgame", "extract 3000 0");
         string blocker = _game.ProgressFile + ".tmp";
         Directory.CreateDirectory(blocker);
@@ -82,7 +72,7 @@ public sealed class RunJobTests
 
             // Closing now would lose it: the plug-in says so when Unity destroys it.
             var plugin = BepInEx.Bootstrap.Chainloader.ManagerObject.GetComponent<Plugin>();
-            log = Logged(() => typeof(Plugin).GetMethod("OnDestroy", System.Reflection.BindingFlags.Instance |
+            log = _game.Logged(() => typeof(Plugin).GetMethod("OnDestroy", System.Reflection.BindingFlags.Instance |
                 System.Reflection.BindingFlags.NonPublic).Invoke(plugin, null));
             Assert.Contains("[Error:REPO Skill Tree] The game is closing while cleared-floor rewards are still unsaved.", log);
 
@@ -105,17 +95,17 @@ public sealed class RunJobTests
     public void AGuestBanksItsHaulWhenTheHostMovesOneFloorOnIntoTheShop()
     {
         _game.Run("leave", "menu");
-        Progress("\"totalCredits\":0");
+        _game.Progress("\"totalCredits\":0");
 
         string log = _game.Run("join 0 0 0 0 0 0 0 0", "extract 4000 0", "complete");
         Assert.Contains("Banked 2K from 4000 recovered on cleared floor 1. Balance: 2K.", log);
 
         // A jump of two floors and a game over both discard the haul.
         _game.Run("complete", "extract 4000 0");
-        log = Logged(() => HostSendsLevel("Level - Shop", 3, false));
+        log = _game.Logged(() => HostSendsLevel("Level - Shop", 3, false));
         Assert.Contains("Discarding 4000 unbanked haul", log);
         _game.Run("complete", "extract 4000 0");
-        log = Logged(() => HostSendsLevel("Level - Warehouse", 0, true));
+        log = _game.Logged(() => HostSendsLevel("Level - Warehouse", 0, true));
         Assert.Contains("Discarding 4000 unbanked haul", log);
         _game.Run("leave");
         Assert.Equal(2, Saved("totalCredits"));
@@ -125,7 +115,7 @@ public sealed class RunJobTests
     public void PermanentLevelsAreAddedToTheNativeLevelsOnce()
     {
         _game.Run("leave", "menu");
-        Progress("\"healthLevel\":3,\"staminaLevel\":2");
+        _game.Progress("\"healthLevel\":3,\"staminaLevel\":2");
 
         string log = _game.Run("newgame", "wait 0.5", "stats");
         Assert.Contains("health 3, stamina 2, strength 0,", log);
@@ -144,7 +134,7 @@ public sealed class RunJobTests
     public void ANewGameRefillsHpOnceAndAGameOverResetsTheMarker()
     {
         _game.Run("leave", "menu");
-        Progress("\"healthLevel\":3,\"healthAppliedLevel\":3");
+        _game.Progress("\"healthLevel\":3,\"healthAppliedLevel\":3");
 
         string log = _game.Run("newgame", "wait 0.5", "stats");
         Assert.Contains("max HP 160, HP 160;", log);
@@ -167,7 +157,7 @@ public sealed class RunJobTests
     public void TheHostPublishesAppliesThePeersLevelsAndPushesOnce()
     {
         _game.Run("leave", "menu");
-        Progress("\"staminaLevel\":1");
+        _game.Progress("\"staminaLevel\":1");
         _game.Run("newgame", "menu", "loadgame");
         int pushes = PunManager.instance.syncAllDictionariesDeltaCount;
 
@@ -184,7 +174,7 @@ public sealed class RunJobTests
     public void AGuestAppliesItsOwnLevelsAfterTheHostsStatsAndRaisesItsMaxHp()
     {
         _game.Run("leave", "menu");
-        Progress("\"healthLevel\":3,\"staminaLevel\":2");
+        _game.Progress("\"healthLevel\":3,\"staminaLevel\":2");
         int sent = PhotonNetwork.SentRpcs.Count;
 
         // The host's stats (its own 1 and 1, the guest's 0) arrive after the guest spawned.
@@ -213,7 +203,7 @@ public sealed class RunJobTests
     public void BuyingOnTheUpgradesPageIsSinglePlayerOnlyInARoom()
     {
         _game.Run("leave", "tutorial", "menu");
-        Progress("\"totalCredits\":1000");
+        _game.Progress("\"totalCredits\":1000");
 
         string log = _game.Run("host nomod", "wait 7", "click REPOModSkillTree_UpgradeEntry",
             "hover Node_tier1_hp_up", "screen", "click Node_tier1_hp_up", "leave");

@@ -20,15 +20,6 @@ public sealed class RunRuleTests
 
     public RunRuleTests(GameFixture game) => _game = game;
 
-    private void Progress(string fields) => _game.LoadProgress("{\"version\":7," + fields + "}");
-
-    private string Logged(Action action)
-    {
-        int mark = _game.Output.Length;
-        action();
-        return _game.Output.Substring(mark);
-    }
-
     /// <summary>The game's save dictionaries, where the plug-in keeps its markers.</summary>
     private static SortedDictionary<string, Dictionary<string, int>> SaveDictionaries() =>
         (SortedDictionary<string, Dictionary<string, int>>)typeof(StatsManager)
@@ -39,11 +30,11 @@ public sealed class RunRuleTests
     public void RewardsAreBankedInOrderAndAFailingHeadHoldsBackTheRest()
     {
         _game.Run("leave", "menu");
-        Progress("\"totalCredits\":9223372036854775806");
+        _game.Progress("\"totalCredits\":9223372036854775806");
         string retried;
         try
         {
-            string log = Logged(() =>
+            string log = _game.Logged(() =>
             {
                 FloorHaulTracker.RecordSuccessfulExtraction(5000);
                 FloorHaulTracker.CompleteSuccessfulFloor(3, false); // 5K would overflow the balance
@@ -57,8 +48,8 @@ public sealed class RunRuleTests
         }
         finally
         {
-            Progress("\"totalCredits\":0");
-            retried = Logged(FloorHaulTracker.RetryUncommittedRewards);
+            _game.Progress("\"totalCredits\":0");
+            retried = _game.Logged(FloorHaulTracker.RetryUncommittedRewards);
         }
         Assert.Matches(new Regex(@"Banked 5K from 5000 recovered on cleared floor 3\. Balance: 5K\.[\s\S]*" +
                                  @"Banked 1K from 1000 recovered on cleared floor 4\. Balance: 6K\."), retried);
@@ -70,7 +61,7 @@ public sealed class RunRuleTests
     public void AnOverflowingHaulDropsTheFloorsWholePendingHaul()
     {
         FloorHaulTracker.ResetForNewRun();
-        string log = Logged(() =>
+        string log = _game.Logged(() =>
         {
             FloorHaulTracker.RecordSuccessfulExtraction(long.MaxValue);
             FloorHaulTracker.RecordSuccessfulExtraction(1);
@@ -86,7 +77,7 @@ public sealed class RunRuleTests
     public void EnsureLevelReplacesWhatItAddedAndLeavesAnInvalidMarkerAlone()
     {
         _game.Run("leave", "menu");
-        Progress("\"healthLevel\":5");
+        _game.Progress("\"healthLevel\":5");
         StatsManager stats = StatsManager.instance;
         Dictionary<string, int> applied = SaveDictionaries()["repoSkillTreeApplied_playerUpgradeHealth"];
         Dictionary<string, int> legacy = SaveDictionaries()["repoSkillTreeLegacy_playerUpgradeHealth"];
@@ -104,7 +95,7 @@ public sealed class RunRuleTests
         stats.playerUpgradeHealth["rule-broken"] = 1;
         legacy["rule-broken"] = 0;
         applied["rule-broken"] = 2;
-        string log = Logged(() => NativeUpgradeLevelSynchronizer.EnsureHealthLevel(stats, "rule-broken"));
+        string log = _game.Logged(() => NativeUpgradeLevelSynchronizer.EnsureHealthLevel(stats, "rule-broken"));
         Assert.Contains("Invalid saved Health MOD marker for rule-broken; preserving the native level.", log);
         Assert.Equal(1, stats.playerUpgradeHealth["rule-broken"]);
     }
@@ -113,7 +104,7 @@ public sealed class RunRuleTests
     public void LoadingASaveFromBeforeTheMarkersKeepsItsNativeLevels()
     {
         _game.Run("leave", "menu");
-        Progress("\"healthLevel\":3,\"staminaLevel\":2");
+        _game.Progress("\"healthLevel\":3,\"staminaLevel\":2");
         _game.Run("newgame", "wait 0.5");
 
         // Saved as a version without markers would save; this session's markers stay in memory.
@@ -142,7 +133,7 @@ public sealed class RunRuleTests
 
         Assert.True(Reads(new[] { 1, 10, 11, 4, 2, 1, 2, 1, 1 }, out int[] levels));
         Assert.Equal(new[] { 10, 11, 4, 2, 1, 2, 1, 1 }, levels);
-        string log = Logged(() =>
+        string log = _game.Logged(() =>
         {
             Assert.False(Reads(new[] { 1, 0, 0, 0, 0, 0, 0, 0 }, out _));
             Assert.False(Reads(new[] { 1, 0, 0, 0, 0, 0, 0, 0, 0, 0 }, out _));
