@@ -102,16 +102,11 @@ internal sealed class UpgradeShopView : MonoBehaviour
 
     private void BeginReveal()
     {
-        // A reveal already in progress is not restarted, and it runs only while this entry's page
-        // is the current Main page.
-        if (_canvasGroup == null || !isActiveAndEnabled || _revealCoroutine != null)
-            return;
-        if (_page == null || _page.menuPageIndex != MenuPageIndex.Main ||
+        // The caller has hidden the entry and stopped any earlier reveal; the reveal runs only while
+        // this entry's page is the current Main page.
+        if (!isActiveAndEnabled || _page == null || _page.menuPageIndex != MenuPageIndex.Main ||
             UpgradeMenuPageRegistry.GetCurrentPage() != _page)
             return;
-        if (_canvasGroup.alpha >= 0.999f)
-            return;
-        SetShown(0f, false);
         _revealCoroutine = StartCoroutine(RevealAfterMenuEntrance());
     }
 

@@ -29,7 +29,6 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y);
 
         public static float Distance(Vector2 a, Vector2 b) => (a - b).magnitude;
-        public static Vector2 Lerp(Vector2 a, Vector2 b, float t) => a + (b - a) * Mathf.Clamp01(t);
         public static Vector2 Scale(Vector2 a, Vector2 b) => new Vector2(a.x * b.x, a.y * b.y);
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
@@ -152,8 +151,6 @@ namespace UnityEngine
 
     public static class Mathf
     {
-        public const float Epsilon = float.Epsilon;
-
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
         public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Clamp01(float value) => Clamp(value, 0f, 1f);
@@ -161,9 +158,6 @@ namespace UnityEngine
         public static float Max(float a, float b) => a > b ? a : b;
         public static int Min(int a, int b) => a < b ? a : b;
         public static int Max(int a, int b) => a > b ? a : b;
-        public static float Lerp(float a, float b, float t) => a + (b - a) * Clamp01(t);
-        public static bool Approximately(float a, float b) =>
-            MathF.Abs(b - a) < Max(1E-06f * Max(MathF.Abs(a), MathF.Abs(b)), Epsilon * 8f);
     }
 
     /// <summary>Stored only: nothing evaluates the curve in the stand-in.</summary>
@@ -959,8 +953,6 @@ namespace UnityEngine
         public static float unscaledTime => (float)s_unscaledTime;
         public static float unscaledDeltaTime { get; internal set; }
         // The time scale is always 1.
-        public static float time => unscaledTime;
-        public static float deltaTime => unscaledDeltaTime;
         public static int frameCount { get; internal set; }
     }
 
@@ -978,8 +970,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write("Info", message);
-        public static void LogWarning(object message) => Write("Warning", message);
         public static void LogError(object message) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Error", exception);
 
