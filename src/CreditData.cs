@@ -35,6 +35,8 @@ namespace REPOModSkillTree
 
         private static CreditProgressData _data = new CreditProgressData();
         private static string? _filePath;
+        // Set while the file on disk could not be loaded, so that no save replaces it.
+        private static bool _loadFailed;
 
         internal static long TotalCredits => _data.totalCredits;
         internal static int CarryRate => CreditMath.NormalizeCarryRate(_data.carryRate);
@@ -49,6 +51,7 @@ namespace REPOModSkillTree
         {
             _filePath = Path.Combine(BepInEx.Paths.ConfigPath, FileName);
             _data = new CreditProgressData();
+            _loadFailed = false;
             PreserveCurrentHealthOnLoadedSave = false;
 
             try
@@ -184,8 +187,9 @@ namespace REPOModSkillTree
             catch (Exception exception)
             {
                 // Any read, parse or migration failure falls back to a fresh in-memory record, and
-                // that record is not written over the file here.
+                // no save writes that record over the file until a later load succeeds.
                 _data = new CreditProgressData();
+                _loadFailed = true;
                 Plugin.Logger.LogWarning("Could not load credit data; using 0K. " + exception.Message);
             }
         }
@@ -479,6 +483,8 @@ namespace REPOModSkillTree
             string temporaryPath = _filePath + ".tmp";
             try
             {
+                if (_loadFailed)
+                    throw new InvalidOperationException("The progress file could not be loaded, so it is not overwritten.");
                 Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
                 File.WriteAllText(temporaryPath, JsonUtility.ToJson(_data, true));
                 if (File.Exists(_filePath))

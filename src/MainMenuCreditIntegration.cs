@@ -296,8 +296,11 @@ internal static class MainMenuCreditIntegration
         while (cursorChild != null && cursorChild.parent != pageRoot)
             cursorChild = cursorChild.parent;
 
+        // A panel already before the cursor's branch takes the index just below it, since moving
+        // it down shifts the cursor's branch up by one.
         if (cursorChild != null && cursorChild != panel)
-            panel.SetSiblingIndex(cursorChild.GetSiblingIndex());
+            panel.SetSiblingIndex(cursorChild.GetSiblingIndex()
+                - (panel.GetSiblingIndex() < cursorChild.GetSiblingIndex() ? 1 : 0));
         else panel.SetAsLastSibling();
     }
 

@@ -44,6 +44,13 @@ public sealed class MenuJobTests
         Assert.Contains("[Warning:REPO Skill Tree] Could not load credit data; using 0K.", log);
         Assert.Equal(0, CreditDataStore.TotalCredits);
         Assert.Equal(System.Text.Encoding.UTF8.GetBytes(broken), File.ReadAllBytes(_game.ProgressFile));
+
+        // A floor reward in that session is not saved over the unread file.
+        log = _game.Run("leave", "newgame", "extract 3000 0", "complete", "menu");
+        Assert.Contains("A cleared-floor reward could not be saved.", log);
+        Assert.Equal(System.Text.Encoding.UTF8.GetBytes(broken), File.ReadAllBytes(_game.ProgressFile));
+        _game.LoadProgress("{\"version\":7}");
+        FloorHaulTracker.RetryUncommittedRewards();
         _game.LoadProgress("{\"version\":7}");
     }
 
