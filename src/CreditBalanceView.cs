@@ -22,10 +22,10 @@ internal sealed class CreditBalanceView : MonoBehaviour
     {
         // This is true on the first call only. It forces alpha to 0 once, so a second Initialize
         // cannot hide a panel that is already shown.
-        bool wasInitialized = !_isInitialized;
+        bool isFirstInitialization = !_isInitialized;
         _canvasGroup = GetComponent<CanvasGroup>();
         if (_canvasGroup == null) _canvasGroup = gameObject.AddComponent<CanvasGroup>();
-        if (wasInitialized)
+        if (isFirstInitialization)
         {
             // Start hidden until the main-menu reveal runs.
             _canvasGroup.alpha = 0f;

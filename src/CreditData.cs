@@ -744,8 +744,8 @@ namespace REPOModSkillTree
 
                 bool isShop = (bool)IsShopField.GetValue(__instance);
                 if (isShop) return;
-                bool taxFailure = (bool)TaxReturnField.GetValue(__instance);
-                if (taxFailure) return;
+                bool isTaxReturn = (bool)TaxReturnField.GetValue(__instance);
+                if (isTaxReturn) return;
 
                 // Recovered value is the haul goal plus any surplus, widened to long before
                 // adding.

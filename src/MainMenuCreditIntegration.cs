@@ -111,14 +111,13 @@ internal static class MainMenuCreditIntegration
         if (promotionPanel == null)
             return false;
 
-        RectTransform root = pageRect;
         Vector3[] corners = new Vector3[4];
         promotionPanel.GetWorldCorners(corners);
 
         // Use the native panel edges as the reference for the add-ons.
-        Vector3 topRight = root.InverseTransformPoint(corners[2]);
-        float x = topRight.x - root.rect.xMax;
-        float bottom = topRight.y - root.rect.yMin;
+        Vector3 topRight = pageRect.InverseTransformPoint(corners[2]);
+        float x = topRight.x - pageRect.rect.xMax;
+        float bottom = topRight.y - pageRect.rect.yMin;
         const float promotionClearance = 14f;
 
         _addonParent = mainPage.transform;
@@ -128,7 +127,7 @@ internal static class MainMenuCreditIntegration
         _upgradeButtonPosition = new Vector2(x, bottom + promotionClearance + CreditPanelHeight + AddonVerticalGap);
         Plugin.Logger.LogInfo(
             $"Placed CREDITS and UPGRADES above NEW UPDATE: promo={promotionPanel.rect.size}, " +
-            $"parent={root.name} {root.rect.size}, credits={_creditPanelPosition}, upgrades={_upgradeButtonPosition}.");
+            $"parent={pageRect.name} {pageRect.rect.size}, credits={_creditPanelPosition}, upgrades={_upgradeButtonPosition}.");
         return true;
     }
 

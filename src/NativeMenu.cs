@@ -485,7 +485,7 @@ internal static class NativeMenuButtonRegistrationPatch
         var ownerPage = __instance.GetComponentInParent<MenuPage>();
         var manager = MenuManager.instance;
 
-        if (!IsVisibleAndInteractive(adapter, out var canvasGroup))
+        if (!IsVisibleAndInteractive(adapter, out _))
         {
             RecordUpgradeButtonHitTest(__instance, marker, "not-visible-or-interactive", false);
             ClearHover(adapter, manager);

@@ -98,7 +98,7 @@ namespace REPOModSkillTree
             var originWait = 0f;
             // Waits up to 10 seconds of unscaled time for the save origin. A timescale of zero
             // cannot stall this wait.
-            while (!UpgradeMultiplayerSync.TryGetSaveOrigin(out var earlyOrigin) &&
+            while (!UpgradeMultiplayerSync.TryGetSaveOrigin(out _) &&
                    originWait < 10f)
             {
                 originWait += Time.unscaledDeltaTime;

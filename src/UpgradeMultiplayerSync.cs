@@ -116,7 +116,7 @@ internal static class UpgradeMultiplayerSync
 
         var roomName = _pendingRestartRoomName;
         if (!CreditDataStore.PrepareHealthBonusForMultiplayerRestart(
-            roomName, _pendingRestartTimestamp, out var hadMarker))
+            roomName, _pendingRestartTimestamp, out var isNewRestart))
         {
             Plugin.Logger.LogError("Could not save the multiplayer restart HP marker; retrying.");
             return;
@@ -124,7 +124,7 @@ internal static class UpgradeMultiplayerSync
 
         _pendingRestartRoomName = null;
         // The restart origin is overridden locally only when a marker was actually reset.
-        if (hadMarker)
+        if (isNewRestart)
         {
             _restartedRoomName = roomName;
         }
@@ -301,10 +301,10 @@ internal static class UpgradeMultiplayerSync
             _restartedRoomName = null;
         }
         if (PhotonNetwork.CurrentRoom.CustomProperties.TryGetValue(OriginKey, out var value)
-            && value is int origininteger
-            && (origininteger == (int)UpgradeSaveOrigin.Continue || origininteger == (int)UpgradeSaveOrigin.NewGame))
+            && value is int originInteger
+            && (originInteger == (int)UpgradeSaveOrigin.Continue || originInteger == (int)UpgradeSaveOrigin.NewGame))
         {
-            origin = (UpgradeSaveOrigin)origininteger;
+            origin = (UpgradeSaveOrigin)originInteger;
             return true;
         }
         // This lets the host use its selection before its own room property write has come back.

@@ -289,13 +289,13 @@ namespace REPOModSkillTree {
             // Counts purchases in the tier directly below only. For a tier 1 node this looks at
             // tier 0, which has no nodes, so a nonzero requirement there could never be met.
             if (node.RequiredPreviousTierPurchases > 0) {
-                var purchasedPerviousTier = 0;
+                var purchasedPreviousTier = 0;
                 foreach (var candidate in UpgradeNodeCatalog.All) {
                     if (candidate.Tier == node.Tier - 1 && CreditDataStore.IsNodePurchased(candidate.Id))
-                        purchasedPerviousTier++;
+                        purchasedPreviousTier++;
                 }
 
-                if (purchasedPerviousTier < node.RequiredPreviousTierPurchases)
+                if (purchasedPreviousTier < node.RequiredPreviousTierPurchases)
                     return NodeAvailability.Locked;
             }
 
