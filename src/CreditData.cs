@@ -9,7 +9,7 @@ namespace REPOModSkillTree
     [Serializable]
     internal sealed class CreditProgressData
     {
-        public int version = 7;
+        public int version = CreditDataStore.CurrentDataVersion;
         public long totalCredits;
         public int highestFloorReached;
         public int healthLevel;
@@ -31,7 +31,7 @@ namespace REPOModSkillTree
     internal static class CreditDataStore
     {
         private const string FileName = "RepoSkillTreeProgress.json";
-        private const int CurrentDataVersion = 7;
+        internal const int CurrentDataVersion = 7;
 
         private static CreditProgressData _data = new CreditProgressData();
         private static string? _filePath;
@@ -85,24 +85,24 @@ namespace REPOModSkillTree
                 }
                 // Health allows levels 0..10 and stamina 0..11; the other stats are clamped by
                 // NormalizeLevel to their own maximums.
-                int normalizedHealthLevel = Math.Max(0, Math.Min(10, loaded.healthLevel));
+                int normalizedHealthLevel = Math.Max(0, Math.Min(UpgradeNodeCatalog.MaximumHealthLevel, loaded.healthLevel));
                 if (normalizedHealthLevel != loaded.healthLevel)
                 {
                     loaded.healthLevel = normalizedHealthLevel;
                     changed = true;
                 }
-                int normalizedStaminaLevel = Math.Max(0, Math.Min(11, loaded.staminaLevel));
+                int normalizedStaminaLevel = Math.Max(0, Math.Min(UpgradeNodeCatalog.MaximumStaminaLevel, loaded.staminaLevel));
                 if (normalizedStaminaLevel != loaded.staminaLevel)
                 {
                     loaded.staminaLevel = normalizedStaminaLevel;
                     changed = true;
                 }
-                changed |= NormalizeLevel(ref loaded.strengthLevel, 4);
-                changed |= NormalizeLevel(ref loaded.rangeLevel, 2);
-                changed |= NormalizeLevel(ref loaded.crouchStaminaRecoveryLevel, 1);
-                changed |= NormalizeLevel(ref loaded.speedLevel, 2);
-                changed |= NormalizeLevel(ref loaded.jumpLevel, 1);
-                changed |= NormalizeLevel(ref loaded.mapPlayerCountLevel, 1);
+                changed |= NormalizeLevel(ref loaded.strengthLevel, UpgradeNodeCatalog.MaximumStrengthLevel);
+                changed |= NormalizeLevel(ref loaded.rangeLevel, UpgradeNodeCatalog.MaximumRangeLevel);
+                changed |= NormalizeLevel(ref loaded.crouchStaminaRecoveryLevel, UpgradeNodeCatalog.MaximumCrouchStaminaRecoveryLevel);
+                changed |= NormalizeLevel(ref loaded.speedLevel, UpgradeNodeCatalog.MaximumSpeedLevel);
+                changed |= NormalizeLevel(ref loaded.jumpLevel, UpgradeNodeCatalog.MaximumExtraJumpLevel);
+                changed |= NormalizeLevel(ref loaded.mapPlayerCountLevel, UpgradeNodeCatalog.MaximumMapPlayerCountLevel);
                 // Saves before schema 3 have no reliable applied-health marker, so it is reset and
                 // every purchased health level counts as pending again.
                 if (loaded.version < 3)
@@ -121,33 +121,33 @@ namespace REPOModSkillTree
                 }
 
                 // Keep purchase flags and levels consistent with each other.
-                if (Array.IndexOf(loaded.purchasedNodeIds, "tier1_hp_up") >= 0 &&
+                if (Array.IndexOf(loaded.purchasedNodeIds, UpgradeNodeCatalog.HpUpNodeId) >= 0 &&
                     loaded.healthLevel == 0)
                 {
                     loaded.healthLevel = 1;
                     changed = true;
                 }
                 if (loaded.healthLevel > 0 &&
-                    Array.IndexOf(loaded.purchasedNodeIds, "tier1_hp_up") < 0)
+                    Array.IndexOf(loaded.purchasedNodeIds, UpgradeNodeCatalog.HpUpNodeId) < 0)
                 {
                     string[] migrated = new string[loaded.purchasedNodeIds.Length + 1];
                     Array.Copy(loaded.purchasedNodeIds, migrated, loaded.purchasedNodeIds.Length);
-                    migrated[migrated.Length - 1] = "tier1_hp_up";
+                    migrated[migrated.Length - 1] = UpgradeNodeCatalog.HpUpNodeId;
                     loaded.purchasedNodeIds = migrated;
                     changed = true;
                 }
-                if (Array.IndexOf(loaded.purchasedNodeIds, "tier1_stamina_up") >= 0 &&
+                if (Array.IndexOf(loaded.purchasedNodeIds, UpgradeNodeCatalog.StaminaUpNodeId) >= 0 &&
                     loaded.staminaLevel == 0)
                 {
                     loaded.staminaLevel = 1;
                     changed = true;
                 }
                 if (loaded.staminaLevel > 0 &&
-                    Array.IndexOf(loaded.purchasedNodeIds, "tier1_stamina_up") < 0)
+                    Array.IndexOf(loaded.purchasedNodeIds, UpgradeNodeCatalog.StaminaUpNodeId) < 0)
                 {
                     string[] migrated = new string[loaded.purchasedNodeIds.Length + 1];
                     Array.Copy(loaded.purchasedNodeIds, migrated, loaded.purchasedNodeIds.Length);
-                    migrated[migrated.Length - 1] = "tier1_stamina_up";
+                    migrated[migrated.Length - 1] = UpgradeNodeCatalog.StaminaUpNodeId;
                     loaded.purchasedNodeIds = migrated;
                     changed = true;
                 }
@@ -215,7 +215,7 @@ namespace REPOModSkillTree
                 case PermanentUpgradeStat.MapPlayerCount:
                     return _data.mapPlayerCountLevel;
                 case PermanentUpgradeStat.CarryRate:
-                    return Math.Max(0, Math.Min(5,
+                    return Math.Max(0, Math.Min(UpgradeNodeCatalog.MaximumCarryRateLevel,
                         (_data.carryRate - CreditMath.MinimumCarryRate) / 20));
                 default:
                     throw new ArgumentOutOfRangeException(nameof(stat),

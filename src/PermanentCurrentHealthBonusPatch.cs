@@ -131,7 +131,7 @@ namespace REPOModSkillTree
             var waitElapsed = 0f;
             // The expected max is 100 plus 20 per permanent Health level. For example, level 3
             // gives 160.
-            var expectedMaxHealth = 100 + CreditDataStore.HealthLevel * 20;
+            var expectedMaxHealth = 100 + CreditDataStore.HealthLevel * UpgradeNodeCatalog.HpUpHealthIncrease;
             var healthInitialized = false;
             while (waitElapsed < 10f)
             {

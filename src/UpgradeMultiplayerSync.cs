@@ -36,8 +36,10 @@ internal static class UpgradeMultiplayerSync
     /// </summary>
     private static readonly int[] MaximumLevels =
     {
-        10, 11, 4, 2,
-        1, 2, 1, 1
+        UpgradeNodeCatalog.MaximumHealthLevel, UpgradeNodeCatalog.MaximumStaminaLevel,
+        UpgradeNodeCatalog.MaximumStrengthLevel, UpgradeNodeCatalog.MaximumRangeLevel,
+        UpgradeNodeCatalog.MaximumCrouchStaminaRecoveryLevel, UpgradeNodeCatalog.MaximumSpeedLevel,
+        UpgradeNodeCatalog.MaximumExtraJumpLevel, UpgradeNodeCatalog.MaximumMapPlayerCountLevel
     };
     private static readonly HashSet<int> InvalidPlayerWarnings = new();
     private static UpgradeSaveOrigin _selectedOrigin;

@@ -27,12 +27,12 @@ namespace REPOModSkillTree {
         /// null during static initialization.
         /// </summary>
         internal static readonly UpgradeNodeDefinition HpUp = new(
-            "tier1_hp_up", "HP UP", "HP", "MAX HP  +20", 1, 200L,
-            requiredFloor: 2, stat: PermanentUpgradeStat.Health, maximumLevel: MaximumHealthLevel
+            HpUpNodeId, "HP UP", "HP", "MAX HP  +20", 1, HpUpCostK,
+            requiredFloor: HpUpRequiredFloor, stat: PermanentUpgradeStat.Health, maximumLevel: MaximumHealthLevel
         );
         internal static readonly UpgradeNodeDefinition StaminaUp = new(
-            "tier1_stamina_up", "STAMINA UP", "STA", "MAX STAMINA  +10", 1, 160L,
-            requiredFloor: 2, stat: PermanentUpgradeStat.Stamina, maximumLevel: MaximumStaminaLevel
+            StaminaUpNodeId, "STAMINA UP", "STA", "MAX STAMINA  +10", 1, StaminaUpCostK,
+            requiredFloor: StaminaUpRequiredFloor, stat: PermanentUpgradeStat.Stamina, maximumLevel: MaximumStaminaLevel
         );
         internal static readonly UpgradeNodeDefinition HpUpII = new(
             "tier2_hp_up_ii", "HP UP II", "H2", "MAX HP  +20", 2, 500L,
@@ -87,14 +87,9 @@ namespace REPOModSkillTree {
             requiredFloor: 10, stat: PermanentUpgradeStat.Speed, maximumLevel: MaximumSpeedLevel, requiredPreviousTierPurchases: 1
         );
         internal static readonly UpgradeNodeDefinition CarryRateUpI = new(
-            "tier3_carry_rate_up_i", "CARRY RATE UP I", "CR1", "CARRY RATE  +20%", 3, 2000L,
+            CarryRateUpIId, "CARRY RATE UP I", "CR1", "CARRY RATE  +20%", 3, 2000L,
             requiredFloor: 10, stat: PermanentUpgradeStat.CarryRate, maximumLevel: MaximumCarryRateLevel, requiredPreviousTierPurchases: 2
         );
-        /// <summary>
-        /// This literal must equal CarryRateUpI's id. CarryRateUpII names its prerequisite through
-        /// this constant instead of CarryRateUpI.Id, so renaming one without the other leaves
-        /// CarryRateUpII permanently locked.
-        /// </summary>
         internal const string CarryRateUpIId = "tier3_carry_rate_up_i";
         internal static readonly UpgradeNodeDefinition CarryRateUpII = new(
             "tier3_carry_rate_up_ii", "CARRY RATE UP II", "CR2", "CARRY RATE  +20%", 3, 2200L,
@@ -205,11 +200,6 @@ namespace REPOModSkillTree {
             StaminaUpX, StaminaUpXI,
             CarryRateUpV
         ];
-        /// <summary>
-        /// These constants duplicate values written inline in HpUp and StaminaUp above; changing
-        /// one copy without the other lets the catalog and any code reading these constants
-        /// disagree.
-        /// </summary>
         internal const string HpUpNodeId = "tier1_hp_up";
         internal const string StaminaUpNodeId = "tier1_stamina_up";
         internal const long HpUpCostK = 200L;

@@ -191,7 +191,7 @@ namespace REPOModSkillTree
         private GameObject MakeStatsPanel()
         {
             var panel = MakePanelRoot("StatsPanel", _contentRoot);
-            for (var i = 0; i < 6; i++)
+            for (var i = 0; i < TierY.Length; i++)
             {
                 var y = TierY[i];
                 var row = new GameObject($"TierRow_{i + 1}", typeof(RectTransform), typeof(Image));
