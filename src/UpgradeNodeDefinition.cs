@@ -37,7 +37,7 @@ internal sealed class UpgradeNodeDefinition
     internal string EffectDescription { get; }
     internal int Tier { get; }
     /// <summary>
-    /// The name suggests thousands, but the shown code does not use this value.
+    /// The price in K, the unit of the credit balance it is taken from.
     /// </summary>
     internal long CostK { get; }
     internal int RequiredFloor { get; }
