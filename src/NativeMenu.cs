@@ -1,6 +1,4 @@
-using System;
 using System.Reflection;
-using Photon.Pun;
 using UnityEngine;
 using UnityEngine.Events;
 using UnityEngine.InputSystem;
@@ -276,8 +274,8 @@ internal static class NativeMenuButtonFactory
 /// </summary>
 internal sealed class NativeMenuButtonHitboxMarker : MonoBehaviour
 {
-    private UnityEngine.Events.UnityAction? _onHover;
-    private UnityEngine.Events.UnityAction? _onClick;
+    private UnityAction? _onHover;
+    private UnityAction? _onClick;
     private string? _lastHitTestReason;
     private bool _hasClicked;
     private float _lastClickTime;
@@ -292,10 +290,10 @@ internal sealed class NativeMenuButtonHitboxMarker : MonoBehaviour
     internal static void SuppressNativeMenuClickForCurrentMousePress()
         => _suppressNativeMenuClick = true;
 
-    internal void SetHoverAction(UnityEngine.Events.UnityAction? onHover)
+    internal void SetHoverAction(UnityAction? onHover)
         => _onHover = onHover;
 
-    internal void SetClickAction(UnityEngine.Events.UnityAction? onClick)
+    internal void SetClickAction(UnityAction? onClick)
         => _onClick = onClick;
 
     internal void InvokeHoverAction()
@@ -334,7 +332,7 @@ internal sealed class NativeMenuButtonHitboxMarker : MonoBehaviour
         {
             return;
         }
-        var mouse = UnityEngine.InputSystem.Mouse.current;
+        var mouse = Mouse.current;
         if (mouse == null)
         {
             // The warning is limited to the upgrade entry and logged once, until a mouse is seen
@@ -527,7 +525,7 @@ internal static class NativeMenuButtonRegistrationPatch
             return false;
         }
 
-        var mouse = UnityEngine.InputSystem.Mouse.current;
+        var mouse = Mouse.current;
         // Suppresses the native click for a press that lands on this button, even when the hover
         // path sees it before the marker's Update does.
         if (mouse != null && mouse.leftButton.wasPressedThisFrame)

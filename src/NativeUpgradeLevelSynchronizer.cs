@@ -108,11 +108,11 @@ namespace REPOModSkillTree {
             }
         }
 
-        private static System.Collections.Generic.SortedDictionary<string, System.Collections.Generic.Dictionary<string, int>> GetDictionaries(StatsManager manager) {
+        private static SortedDictionary<string, Dictionary<string, int>> GetDictionaries(StatsManager manager) {
             if (manager == null)
                 return null;
 
-            var dictionaries = DictionariesField?.GetValue(manager) as System.Collections.Generic.SortedDictionary<string, System.Collections.Generic.Dictionary<string, int>>;
+            var dictionaries = DictionariesField?.GetValue(manager) as SortedDictionary<string, Dictionary<string, int>>;
             if (dictionaries == null && MissingFieldWarnings.Add("save dictionaries"))
                 Plugin.Logger.LogError("Native upgrade save dictionaries are unavailable.");
             return dictionaries;
@@ -127,7 +127,7 @@ namespace REPOModSkillTree {
             if (manager == null || string.IsNullOrEmpty(steamId) || upgrade.Field == null)
                 return;
 
-            var nativeDictionary = upgrade.Field.GetValue(manager) as System.Collections.Generic.Dictionary<string, int>;
+            var nativeDictionary = upgrade.Field.GetValue(manager) as Dictionary<string, int>;
             var dictionaries = GetDictionaries(manager);
             if (nativeDictionary == null || dictionaries == null) {
                 if (nativeDictionary == null && MissingFieldWarnings.Add(upgrade.Name + " dictionary"))

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using BepInEx.Logging;
 using ExitGames.Client.Photon;
 using HarmonyLib;
 using Photon.Pun;

@@ -1,11 +1,4 @@
 using System;
-using BepInEx.Logging;
-using HarmonyLib;
-using Photon.Pun;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
-using TMPro;
 
 namespace REPOModSkillTree;
 

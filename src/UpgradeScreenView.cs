@@ -3,7 +3,6 @@ using System.IO;
 using System.Reflection;
 using System.Text;
 using HarmonyLib;
-using Photon.Pun;
 using TMPro;
 using UnityEngine;
 using UnityEngine.Events;

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (UnityEngine, UnityEngine.UI, UnityEngine.Events, UnityEngine.InputSystem,
-// UnityEngine.EventSystems, UnityEngine.SceneManagement): objects, hierarchies, components and their
+// UnityEngine.SceneManagement): objects, hierarchies, components and their
 // messages, RectTransform layout numbers, coroutines and a frame loop driven by the host
 // (StandInPlayerLoop.RunFrame). Nothing is rendered; textures and sprites only keep their sizes.
 using System;
@@ -1227,11 +1227,6 @@ namespace UnityEngine.Events
             return copy;
         }
     }
-}
-
-namespace UnityEngine.EventSystems
-{
-    public class EventSystem : MonoBehaviour { }
 }
 
 namespace UnityEngine.UI
