@@ -8,7 +8,7 @@ namespace REPOModSkillTree;
 [BepInPlugin("REPOModSkillTree", "REPO Skill Tree", "1.0.0")]
 public class Plugin : BaseUnityPlugin
 {
-    internal static BepInEx.Logging.ManualLogSource Logger;
+    internal static new BepInEx.Logging.ManualLogSource Logger;
     /// <summary>
     /// The next unscaled time at which a reward-save retry is allowed.
     /// </summary>
